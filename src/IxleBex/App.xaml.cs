@@ -52,7 +52,7 @@ namespace IxleBex
             Logger.Info("");
             var ver = Assembly.GetEntryAssembly().GetName().Version;
             Logger.Debug($"******** ZALRONIX Device Manager v{ver} started ********");
-            Logger.Info("Software build date and time: " + Properties.Resources.BuildDate.Replace("\r\n",""));
+            Logger.Info("Software build date and time: " + IxleBex.Properties.Resources.BuildDate.Replace("\r\n",""));
             Logger.Info("Software build mode: Release");
 
             //check if any other running instance existed

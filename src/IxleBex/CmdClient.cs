@@ -820,7 +820,7 @@ namespace IxleBex
                         // MCU ID
                         ServerControllerId = Enum.IsDefined(typeof(ControllerId), (int)msgInfo.Data[idx])
                             ? (ControllerId)msgInfo.Data[idx]
-                            : ControllerId.UnknownMcu;
+                            : ControllerId.Unknown;
                         idx += 1;
 
                         // HW version (optional)
@@ -883,7 +883,7 @@ namespace IxleBex
                 // Controller ID
                 devInfo.CtrlId = Enum.IsDefined(typeof(ControllerId), (int)msgInfo.Data[idx])
                     ? (ControllerId)msgInfo.Data[idx]
-                    : ControllerId.UnknownMcu;
+                    : ControllerId.Unknown;
                 ServerControllerId = devInfo.CtrlId;
                 idx += 1;
 
@@ -1438,7 +1438,7 @@ namespace IxleBex
                             if (idxRating + 2 <= msgInfo.Data.Length)
                             {
                                 int rawCode = Endianess.GetUInt16(msgInfo.Data, idxRating); // 0-1: errorCode
-                                arfMeas.ErrorCode = (ZalronixErrorCode)(Enum.IsDefined(typeof(ZalronixErrorCode), rawCode) ? rawCode : (int)ZalronixErrorCode.Unknown);
+                                arfMeas.ErrorCode = (ZalronixErrorCode)(Enum.IsDefined(typeof(ZalronixErrorCode), rawCode) ? rawCode : (int)ZalronixErrorCode.UnknownErrorCode);
                             }
                             idxRating += 2;
                             break;

@@ -110,7 +110,7 @@ namespace IxleBex
                             {
                                 Logger.Info($"Switching device {zalronixDev.DeviceId} from Application mode to Bootloader mode", true);
 
-                                if(await zalronixDev.Commander.EnterBootloaderAsync() != CommandResponse.ACK)
+                                if(await zalronixDev.Commander.EnterBootloaderAsync() != CmdResult.Ok)
                                 {
                                     error = $"Failed to put the device {zalronixDev.DeviceId} into Bootloader mode";
                                 }

@@ -264,9 +264,9 @@ namespace IxleBex
                 return _changeUserCommand
                        ?? (_changeUserCommand = new RelayCommand(() =>
                        {
-                           // Toggles the level. SetUp becomes Admin, and any other level becomes
-                           // SetUp.
-                           UserManager.Instance.Login(UserManager.Instance.CurrentUser == User.SetUp ? User.Admin : User.SetUp);
+                           // Toggles the level. Operator becomes Admin, and any other level
+                           // becomes Operator.
+                           UserManager.Instance.Login(UserManager.Instance.CurrentUser == User.Operator ? User.Admin : User.Operator);
 
                            // find whether it is in admin level
                            var hasNullDev = DevList.FirstOrDefault(dev => dev is NullDev);
@@ -314,7 +314,7 @@ namespace IxleBex
             }
 
             // Change icon in response to user login changes
-            UserManager.Instance.EventLogin += user => IconPath = user == User.SetUp ? @"../Images/MainWindowView/bm_icon.png" : @"../Images/MainWindowView/bm_admin.png";
+            UserManager.Instance.EventLogin += user => IconPath = user == User.Operator ? @"../Images/MainWindowView/bm_icon.png" : @"../Images/MainWindowView/bm_admin.png";
 
             // display log
             Logger.EventInfo += (_, e) => ShowLog(e.LogItem);
@@ -504,7 +504,7 @@ namespace IxleBex
 
                 var zalronixDev = (ZalronixDev) device;
 
-                if (zalronixDev.DevState == DevState.Operating || zalronixDev.DevState == DevState.Restarting)
+                if (zalronixDev.DevState == DevState.Application || zalronixDev.DevState == DevState.Restarting)
                 {
                     pvmList.Add(ViewModelLocator.Instance.Zalronix500DeviceSetupVm);
                     pvmList.Add(ViewModelLocator.Instance.ZalronixFirmwareUpdateVm);
@@ -585,7 +585,7 @@ namespace IxleBex
             }
 
             // device state changes, renew page view list
-            else if (dev is ZalronixDev && e.PropertyName == nameof(dev.DevState) && dev == SelectedDev)
+            else if (dev is ZalronixDev && e.PropertyName == nameof(ZalronixDev.DevState) && dev == SelectedDev)
             {
                 PageViewModels = GetPageViewModelList(UserManager.Instance.CurrentUser, dev);
             }

@@ -1,4 +1,3 @@
-using CrvSubCoreDotNet.Message;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
@@ -108,8 +107,8 @@ namespace IxleBex
                             // The setting is persisted only if the write succeeds. On success the
                             // value is read back from the device; on failure the parameter stays
                             // dirty so it can be retried.
-                            if (SelectedDev.Commander.WriteParam(param.Puc, param.RawValue) == CmdClient.CmdStatus.Success &&
-                                SelectedDev.Commander.SaveParams() == CmdClient.CmdStatus.Success)
+                            if (SelectedDev.Commander.WriteParam(param.Puc, param.RawValue) == CmdResult.Ok &&
+                                SelectedDev.Commander.SaveParams() == CmdResult.Ok)
                             {
                                 SelectedDev.Commander.ReadParam(param.Puc, out byte[] value);
                                 param.RawValue = value;
@@ -219,7 +218,7 @@ namespace IxleBex
                                 // parameter dirty, and nothing is saved unless at least one
                                 // parameter was dirty.
                                 WorkingProgress = (++numWrites) * 100 / numParams;
-                                if (SelectedDev.Commander.WriteParam(param.Puc, param.RawValue) == CmdClient.CmdStatus.Success)
+                                if (SelectedDev.Commander.WriteParam(param.Puc, param.RawValue) == CmdResult.Ok)
                                 {
                                     SelectedDev.Commander.ReadParam(param.Puc, out byte[] value);
                                     param.RawValue = value;
@@ -227,7 +226,7 @@ namespace IxleBex
                                 }
                             });
 
-                            if (paramsToWrite.Count > 0 && SelectedDev.Commander.SaveParams() != CmdClient.CmdStatus.Success)
+                            if (paramsToWrite.Count > 0 && SelectedDev.Commander.SaveParams() != CmdResult.Ok)
                             {
                                 Messenger.Default.Send(new Message() { MsgType = Message.Type.Error, Brief = "Error saving settings", Detail = $"Failed to save the settings to device {SelectedDev.DeviceId}." });
                             }
@@ -278,7 +277,7 @@ namespace IxleBex
                         {
                             WorkingProgress = 0;
 
-                            if (await SelectedDev.Commander.ResetDevAsync() != CmdClient.CmdStatus.Success)
+                            if (await SelectedDev.Commander.ResetDevAsync() != CmdResult.Ok)
                             {
                                 Messenger.Default.Send(new Message() { MsgType = Message.Type.Error, Brief = "Error restarting device", Detail = $"Failed to reset the device {SelectedDev.DeviceId}." });
                             }

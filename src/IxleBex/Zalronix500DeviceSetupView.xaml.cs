@@ -81,7 +81,7 @@ namespace IxleBex
                     }
                     else if (e.Key == Key.Return)
                     {
-                        // Push the typed text into EditorText first so the write below sends the
+                        // Push the typed text into ParsedValue first so the write below sends the
                         // current value.
                         if (editorText != null)
                         {
@@ -132,7 +132,7 @@ namespace IxleBex
             int count = VisualTreeHelper.GetChildrenCount(element);
             for (int index = 0; index < count; index++)
             {
-                // Should we find the TextBox control used for EditorText, return it
+                // Should we find the TextBox control used for ParsedValue, return it
                 if (VisualTreeHelper.GetChild(element, index) is FrameworkElement listedElement)
                 {
                     if (listedElement is T)

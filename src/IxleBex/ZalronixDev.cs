@@ -18,7 +18,7 @@ namespace IxleBex
         private ZalronixDevType _compatibleDevType = ZalronixDevType.Unknown;
         private string _deviceId = null;
         private bool _isDirty = false;
-        private DevState _devState = DevState.Undefined;
+        private DevState _devState = DevState.Unknown;
         private Version _firmwareVer = null, _hardwareVer = null;
         private ControllerId _ctrlId;
         private bool _fwFirmwareUpdating = false;
@@ -245,7 +245,7 @@ namespace IxleBex
             if (DevState == DevState.Application)
             {
                 // Blocks the calling thread until the device answers.
-                if (Commander.EnterBootloaderAsync().Result != CommandResponse.ACK)
+                if (Commander.EnterBootloaderAsync().Result != CmdResult.Ok)
                 {
                     throw new GenericExc($"Failed to switch the ZALRONIX device {DeviceId} into Bootloader mode");
                 }

@@ -226,12 +226,12 @@ namespace IxleBex
 
             set
             {
-                // Only values below CAN_Rejecting, the range GetCompatibleDeviceList offers, are
+                // Only values below Unknown, the range GetCompatibleDeviceList offers, are
                 // pushed to the device and trigger a refresh; other values are stored but change
                 // nothing else. The local path is cleared because it was picked for the previous
                 // type.
                 if (Set(ref _explicitDevType, value) &&
-                    (value < ZalronixDevType.CAN_Rejecting))
+                    (value < ZalronixDevType.Unknown))
                 {
                     SelectedDev.CompatibleDevType = ExplicitDevType;
                     LocalMainPath = string.Empty;
@@ -891,7 +891,7 @@ Name of a valid firmware must be prefixed with """ + device.FwNamePrefix + @""".
                 {
                     // Only successful reads overwrite RawValue; the count logged below shows how
                     // many succeeded.
-                    if (device.Commander.ReadParam(param.Puc, out byte[] content) == CommanderStatus.Ok)
+                    if (device.Commander.ReadParam(param.Puc, out byte[] content) == CmdResult.Ok)
                     {
                         param.RawValue = content;
                         numParamsBackup++;
@@ -1010,7 +1010,7 @@ Name of a valid firmware must be prefixed with """ + device.FwNamePrefix + @""".
             FirmwareUpdateProgress = 85;
             // The device must report Application state within the 10000 timeout. Otherwise the
             // update fails and the settings restore below is skipped.
-            if (device.Commander.WaitForDeviceState(DevState.Application, 10000) != CommanderStatus.Ok)
+            if (device.Commander.WaitForDeviceState(DevState.Application, 10000) != DevState.Application)
                 throw new GenericExc("The ZALRONIX device " + device.DeviceId + " fails to be up and running");
 
 
@@ -1025,19 +1025,19 @@ Name of a valid firmware must be prefixed with """ + device.FwNamePrefix + @""".
                 {
                     // Every listed parameter is written back independently, so one failed write
                     // does not stop the rest.
-                    if (device.Commander.WriteParam(param.Puc, param.RawValue) == CommanderStatus.Ok)
+                    if (device.Commander.WriteParam(param.Puc, param.RawValue) == CmdResult.Ok)
                         numParamsRestored++;
                 });
                 // SaveParams runs only if at least one write succeeded, and the restored count is
                 // logged only when saving succeeds.
                 if (numParamsRestored > 0)
-                    if (device.Commander.SaveParams() == CommanderStatus.Ok)
+                    if (device.Commander.SaveParams() == CmdResult.Ok)
                         Logger.Debug($"{numParamsRestored} / {currentParams.Count} settings have been restored successfully");
             }
         }
 
         /// <summary>
-        /// Lists every type from ZALRONIX500v2CAN_R1 up to but excluding CAN_Rejecting, and only when
+        /// Lists every type from ZALRONIX500v2CAN_R1 up to but excluding Unknown, and only when
         /// the device type is Unknown; a known type gets an empty list. Relies on the enum values
         /// in that range being contiguous.
         /// </summary>
@@ -1046,7 +1046,7 @@ Name of a valid firmware must be prefixed with """ + device.FwNamePrefix + @""".
             List<ZalronixDevType> devTypes = new List<ZalronixDevType>();
 
             if (device.DevType == ZalronixDevType.Unknown)
-                for (ZalronixDevType devType = ZalronixDevType.ZALRONIX500v2CAN_R1; devType < ZalronixDevType.CAN_Rejecting; devType++)
+                for (ZalronixDevType devType = ZalronixDevType.ZALRONIX500v2CAN_R1; devType < ZalronixDevType.Unknown; devType++)
                     devTypes.Add(devType);
 
             return devTypes;

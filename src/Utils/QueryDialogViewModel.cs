@@ -25,10 +25,10 @@ namespace Utils
             SelectOptionCommand = new RelayCommand<string>(
                 (string option) =>
                 {
-                    // The option's position in Options is added to Option0, so the second option
-                    // yields Option0 + 1. Options must be set before an option is selected.
+                    // The option's position in Options is added to QueryOption1, so the second option
+                    // yields QueryOption2. Options must be set before an option is selected.
                     int optionIdx = Array.IndexOf(Options, option);
-                    var result = (Message.Result)((int)Message.Result.Option0 + optionIdx);
+                    var result = (Message.Result)((int)Message.Result.QueryOption1 + optionIdx);
                     OnDialogDone(this, new MessageResultEventArgs(result));
                 },
                 (string option) => { return true; }

@@ -524,6 +524,7 @@ namespace IxleBex
         /// </summary>
         private void GetServerInfo()
         {
+            GetDeviceInfo(out _);
         }
 
         #region COSMIC command set

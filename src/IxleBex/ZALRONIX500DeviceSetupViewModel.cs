@@ -113,6 +113,7 @@ namespace IxleBex
                                 SelectedDev.Commander.ReadParam(param.Puc, out byte[] value);
                                 param.RawValue = value;
                                 param.Dirty = false;
+                                SelectedDev.IsDirty = true;
                             }
                             else
                             {
@@ -229,6 +230,10 @@ namespace IxleBex
                             if (paramsToWrite.Count > 0 && SelectedDev.Commander.SaveParams() != CmdResult.Ok)
                             {
                                 Messenger.Default.Send(new Message() { MsgType = Message.Type.Error, Brief = "Error saving settings", Detail = $"Failed to save the settings to device {SelectedDev.DeviceId}." });
+                            }
+                            else if (paramsToWrite.Count > 0)
+                            {
+                                SelectedDev.IsDirty = true;
                             }
                             SelectedDev.Commander.Resume(false);
 

@@ -356,7 +356,7 @@ namespace IxleBex
                     {
                         // If no "Chip ID" line parses, chipId stays 0, and the type falls back to
                         // the project and variant IDs last reported by the commander.
-                        uint.TryParse(e.Data.Substring(e.Data.LastIndexOf(':') + 1), System.Globalization.NumberStyles.HexNumber,
+                        uint.TryParse(e.Data.Substring(e.Data.LastIndexOf(':') + 1).Trim().Replace("0x", ""), System.Globalization.NumberStyles.HexNumber,
                             CultureInfo.InvariantCulture, out chipId);
                     }
                 });

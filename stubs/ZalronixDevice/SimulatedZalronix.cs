@@ -2,7 +2,10 @@
 // Application mode speaks the program's protocol: framing (sync AA 33 55 CC, length, checksum,
 // 0xFF stuffing after a sync inside a frame), exchanges (id, type) and COSMIC messages. It keeps
 // each setting as a saved and a working value. Bootloader mode answers the "#N#V#" probe;
-// legacy mode answers the old F1/S1 ping and the old enter-bootloader packet.
+// legacy mode answers the old F1/S1 ping and the old enter-bootloader packet. The bootloader also
+// serves the fw-bmsp stand-in, one text line a request: "$I" chip id, "$E" erase, "$W <offset>
+// <hex>" write, "$R <offset> <length>" read back, "$G" run; after a run it is in application
+// mode and reports the version and ids of the image written (its 128-byte descriptor).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,6 +29,8 @@ namespace ZalronixDevice
         private readonly object _sync = new object();
         private readonly List<byte> _frame = new List<byte>();
         private readonly List<byte> _raw = new List<byte>();
+        private readonly StringBuilder _line = new StringBuilder();
+        private List<byte> _flash;      // null while the factory application is in flash
         private readonly Dictionary<ushort, byte[]> _saved = new Dictionary<ushort, byte[]>();
         private readonly Dictionary<ushort, byte[]> _working = new Dictionary<ushort, byte[]>();
         private bool _stuffed;
@@ -41,8 +46,7 @@ namespace ZalronixDevice
             Variant = variant;
             Mode = mode;
             Description = $"ZALRONIX500 variant {variant}";
-            foreach (var (puc, value) in DefaultSettings())
-                _saved[puc] = _working[puc] = value;
+            ResetSettings();
 
             _port = portName == null ? new PseudoTerminalPort() : new SerialDevicePort(portName);
             _thread = new Thread(Run) { IsBackground = true, Name = "ZALRONIX500 stand-in" };
@@ -78,6 +82,13 @@ namespace ZalronixDevice
             _stop = true;
             _thread.Join();
             _port.Dispose();
+        }
+
+        private void ResetSettings()
+        {
+            lock (_sync)
+                foreach (var (puc, value) in DefaultSettings())
+                    _saved[puc] = _working[puc] = value;
         }
 
         private IEnumerable<(ushort, byte[])> DefaultSettings()
@@ -301,9 +312,20 @@ namespace ZalronixDevice
             _raw.Add(octet);
             if (_raw.Count > 64) _raw.RemoveAt(0);
 
+            if (Mode == DeviceMode.Bootloader && octet == '\n')
+            {
+                var line = _line.ToString().Trim();
+                _line.Clear();
+                if (line.StartsWith("$"))
+                    _port.Write(Encoding.ASCII.GetBytes(Bootloader(line.Split(' ')) + "\n"));
+            }
+            else if (_line.Length < 4096)
+                _line.Append((char)octet);
+
             if (Mode == DeviceMode.Bootloader && EndsWith(Probe))
             {
                 _raw.Clear();
+                _line.Clear();
                 _port.Write(Encoding.ASCII.GetBytes($"v{BootloaderVersion.Major}.{BootloaderVersion.Minor:D2}"));
             }
             else if (Mode == DeviceMode.Legacy && EndsWith(LegacyPingF1))
@@ -319,6 +341,72 @@ namespace ZalronixDevice
                 _port.Write(LegacyEnterBootloader.Concat(new byte[] { 0, 0, 0, 0x55 }).ToArray());
                 Mode = DeviceMode.Bootloader;
             }
+        }
+
+        private string Bootloader(string[] request)
+        {
+            try
+            {
+                switch (request[0])
+                {
+                    case "$I":
+                        byte code = Variant == 1 ? (byte)0x0C : Variant == 2 ? (byte)0x0A : (byte)0x05;
+                        return $"OK {0x11010500 | code:X8}";
+                    case "$E":
+                        _flash = new List<byte>();
+                        return "OK";
+                    case "$W":
+                    {
+                        if (_flash == null) return "ERR flash not erased";
+                        int offset = int.Parse(request[1]);
+                        var data = Convert.FromHexString(request[2]);
+                        while (_flash.Count < offset + data.Length) _flash.Add(0xFF);
+                        for (int i = 0; i < data.Length; i++) _flash[offset + i] = data[i];
+                        return "OK";
+                    }
+                    case "$R":
+                    {
+                        int offset = int.Parse(request[1]), length = int.Parse(request[2]);
+                        if (_flash == null || offset + length > _flash.Count) return "ERR out of the written image";
+                        return "OK " + Convert.ToHexString(_flash.GetRange(offset, length).ToArray());
+                    }
+                    case "$G":
+                        if (_flash != null && !RunImage(_flash.ToArray())) return "ERR no valid application in flash";
+                        _frame.Clear();
+                        Mode = DeviceMode.Application;
+                        return "OK";
+                    default:
+                        return "ERR unknown request";
+                }
+            }
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException)
+            {
+                return "ERR malformed request";
+            }
+        }
+
+        /// <summary>
+        /// Takes the version and ids from the image's descriptor (magic 33 CC 55 AA, keys 3C 5A 5C 3A
+        /// at +16, +20, +24); a new image brings the default settings back.
+        /// </summary>
+        private bool RunImage(byte[] image)
+        {
+            byte[] key = { 0x3C, 0x5A, 0x5C, 0x3A };
+            for (int i = 0; i + 128 <= image.Length; i++)
+            {
+                if (!image.Skip(i).Take(4).SequenceEqual(new byte[] { 0x33, 0xCC, 0x55, 0xAA }) ||
+                    !new[] { 16, 20, 24 }.All(k => image.Skip(i + k).Take(4).SequenceEqual(key)))
+                    continue;
+                string Text(int at, int max) => Encoding.UTF8.GetString(image, i + at, Array.IndexOf(image, (byte)0, i + at, max) is var end && end >= 0 ? end - i - at : max);
+                AppVersion = new Version(image[i + 6], image[i + 7], image[i + 8], image[i + 9]);
+                ProjectId = BitConverter.ToUInt16(image, i + 12);
+                Variant = BitConverter.ToUInt16(image, i + 14);
+                BuildTime = Text(32, 32);
+                Description = Text(64, 64);
+                ResetSettings();
+                return true;
+            }
+            return false;
         }
 
         private bool EndsWith(byte[] pattern)

@@ -487,7 +487,7 @@ namespace IxleBex
         }
 
         /// <summary>
-        /// ZalronixDev always gets the info page. Operating or Restarting adds setup and firmware
+        /// ZalronixDev always gets the info page. Application or Restarting adds setup and firmware
         /// update. Bootloader or LegacyFw adds firmware update only. NullDev gets enumeration and
         /// software setup. Any other device, or null, gives an empty list.
         /// </summary>

@@ -1,8 +1,8 @@
 // Stand-in for the cloud: a small HTTP server on 127.0.0.1 that serves a folder laid out as
 // <owner>/<repo>/<branch>/<path> the way GitHub's contents API answers what the program asks
 // through Octokit: GET [api/v3/]repos/{owner}/{repo}/contents/{path}?ref={branch} gives a folder's
-// listing (JSON), or a file's raw bytes when the raw media type is accepted (its JSON description
-// with base64 content otherwise). What is missing answers 404 as GitHub does.
+// listing (JSON), or a file's raw content (what Octokit's raw media type asks for). What is
+// missing answers 404 as GitHub does.
 using System;
 using System.IO;
 using System.Linq;
@@ -73,25 +73,20 @@ namespace GitHubStandIn
             if (Directory.Exists(local))
             {
                 var entries = Directory.EnumerateFileSystemEntries(local).OrderBy(e => e, StringComparer.Ordinal)
-                    .Select(e => Describe(context, owner, repo, branch, (path.Length > 0 ? path + "/" : "") + Path.GetFileName(e), e, false));
+                    .Select(e => Describe(context, owner, repo, branch, (path.Length > 0 ? path + "/" : "") + Path.GetFileName(e), e));
                 Reply(context, 200, entries.ToArray());
             }
             else if (File.Exists(local))
             {
-                if ((context.Request.Headers["Accept"] ?? "").Contains("raw"))
-                {
-                    var data = File.ReadAllBytes(local);
-                    context.Response.ContentType = "application/octet-stream";
-                    context.Response.OutputStream.Write(data, 0, data.Length);
-                }
-                else
-                    Reply(context, 200, Describe(context, owner, repo, branch, path, local, true));
+                var data = File.ReadAllBytes(local);
+                context.Response.ContentType = "application/octet-stream";
+                context.Response.OutputStream.Write(data, 0, data.Length);
             }
             else
                 Reply(context, 404, new { message = "Not Found" });
         }
 
-        private static object Describe(HttpListenerContext context, string owner, string repo, string branch, string path, string local, bool withContent)
+        private static object Describe(HttpListenerContext context, string owner, string repo, string branch, string path, string local)
         {
             bool isFile = File.Exists(local);
             var data = isFile ? File.ReadAllBytes(local) : Array.Empty<byte>();
@@ -107,8 +102,6 @@ namespace GitHubStandIn
                 html_url = url,
                 git_url = url,
                 download_url = isFile ? url : null,
-                encoding = withContent ? "base64" : null,
-                content = withContent ? Convert.ToBase64String(data) : null,
             };
         }
 

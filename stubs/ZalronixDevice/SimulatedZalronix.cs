@@ -74,9 +74,6 @@ namespace ZalronixDevice
         /// <summary>The working value of a setting, as it reads back.</summary>
         public byte[] Setting(ushort puc) { lock (_sync) return _working[puc]; }
 
-        /// <summary>The saved value of a setting, which a restart or a reload brings back.</summary>
-        public byte[] SavedSetting(ushort puc) { lock (_sync) return _saved[puc]; }
-
         public void Dispose()
         {
             _stop = true;

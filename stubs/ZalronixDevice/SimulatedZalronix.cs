@@ -316,8 +316,8 @@ namespace ZalronixDevice
                 if (line.StartsWith("$"))
                     _port.Write(Encoding.ASCII.GetBytes(Bootloader(line.Split(' ')) + "\n"));
             }
-            else if (_line.Length < 4096)
-                _line.Append((char)octet);
+            else if (_line.Length < 4096 || octet == '$')
+                (octet == '$' ? _line.Clear() : _line).Append((char)octet);  // a '$' starts a new request
 
             if (Mode == DeviceMode.Bootloader && EndsWith(Probe))
             {

@@ -3,6 +3,7 @@ using System.Xml.Linq;
 using System.Collections.Generic;
 using System.Linq;
 using System;
+using System.Globalization;
 using GalaSoft.MvvmLight;
 
 namespace IxleBex
@@ -64,17 +65,18 @@ namespace IxleBex
                 // Walk the directory tree and find all FDF files.
                 foreach(string fdfFile in Directory.EnumerateFiles(_fdfDirectory, "*.xml", System.IO.SearchOption.AllDirectories))
                 {
-                    // Find the FwProjectId and FwVariantId from the root element.
-                    XElement fdfRootElem = XDocument.Load(fdfFile)?.Element("FeatureDescription");
-                    // A missing id attribute becomes "-1", so such a file is indexed and only
-                    // matches Load(-1, -1).
-                    string sFwProjectId = fdfRootElem?.Attribute("FwProjectId")?.Value ?? "-1";
-                    string sFwVariantId = fdfRootElem?.Attribute("FwVariantId")?.Value ?? "-1";
-
-                    // A "0x" prefix is parsed as hex ("0x1A" gives 26), anything else as decimal.
-                    // A failed parse drops just this file from the index.
+                    // A file that is not well-formed XML, or a failed id parse, drops just this
+                    // file from the index.
                     try
                     {
+                        // Find the FwProjectId and FwVariantId from the root element.
+                        XElement fdfRootElem = XDocument.Load(fdfFile)?.Element("FeatureDescription");
+                        // A missing id attribute becomes "-1", so such a file is indexed and only
+                        // matches Load(-1, -1).
+                        string sFwProjectId = fdfRootElem?.Attribute("FwProjectId")?.Value ?? "-1";
+                        string sFwVariantId = fdfRootElem?.Attribute("FwVariantId")?.Value ?? "-1";
+
+                        // A "0x" prefix is parsed as hex ("0x1A" gives 26), anything else as decimal.
                         FdfBriefInfo fdf = new()
                         {
                             FilePath = fdfFile,
@@ -213,9 +215,9 @@ namespace IxleBex
 
             if(paramElem.Attribute("Scale") is not null)
             {
-                // Hex scales are whole numbers only. Decimal scales use double.Parse with the
-                // current culture. A zero scale is replaced by 1.
-                param.Scale = paramElem.Attribute("Scale").Value.StartsWith("0x") ? Convert.ToUInt32(paramElem.Attribute("Scale").Value, 16) : double.Parse(paramElem.Attribute("Scale").Value);
+                // Hex scales are whole numbers only. Decimal scales are read with a dot as the
+                // decimal point, whatever the culture. A zero scale is replaced by 1.
+                param.Scale = paramElem.Attribute("Scale").Value.StartsWith("0x") ? Convert.ToUInt32(paramElem.Attribute("Scale").Value, 16) : double.Parse(paramElem.Attribute("Scale").Value, CultureInfo.InvariantCulture);
                 if(param.Scale == 0)
                     param.Scale = 1;
             }
@@ -257,11 +259,11 @@ namespace IxleBex
 
                     string sMin = rangeElem.Attribute("Min")?.Value;
                     if(sMin is not null)
-                        range.Min = sMin.StartsWith("0x") ? Convert.ToUInt32(sMin, 16) : double.Parse(sMin);
+                        range.Min = sMin.StartsWith("0x") ? Convert.ToUInt32(sMin, 16) : double.Parse(sMin, CultureInfo.InvariantCulture);
 
                     string sMax = rangeElem.Attribute("Max")?.Value;
                     if(sMax is not null)
-                        range.Max = sMax.StartsWith("0x") ? Convert.ToUInt32(sMax, 16) : double.Parse(sMax);
+                        range.Max = sMax.StartsWith("0x") ? Convert.ToUInt32(sMax, 16) : double.Parse(sMax, CultureInfo.InvariantCulture);
 
                     if(rangeElem.Attribute("If") is not null)
                     {
@@ -327,11 +329,11 @@ namespace IxleBex
                     
                     string sArg1 = converterElem.Attribute("Arg1")?.Value;
                     if(sArg1 is not null)
-                        converter.Arg1 = sArg1.StartsWith("0x") ? Convert.ToUInt32(sArg1, 16) : double.Parse(sArg1);
+                        converter.Arg1 = sArg1.StartsWith("0x") ? Convert.ToUInt32(sArg1, 16) : double.Parse(sArg1, CultureInfo.InvariantCulture);
                     
                     string sArg2 = converterElem.Attribute("Arg2")?.Value;
                     if(sArg2 is not null)
-                        converter.Arg2 = sArg2.StartsWith("0x") ? Convert.ToUInt32(sArg2, 16) : double.Parse(sArg2);
+                        converter.Arg2 = sArg2.StartsWith("0x") ? Convert.ToUInt32(sArg2, 16) : double.Parse(sArg2, CultureInfo.InvariantCulture);
 
                     if(converterElem.Attribute("If") is not null)
                     {

@@ -534,7 +534,7 @@ namespace IxleBex
                 {
                     var roundedNum = Math.Round(convertedValue, round);
 
-                    if (Math.Abs(roundedNum - convertedValue) < 0.001 * convertedValue)
+                    if (Math.Abs(roundedNum - convertedValue) < 0.001 * Math.Abs(convertedValue))
                     {
                         convertedValue = roundedNum;
                         break;
@@ -654,7 +654,7 @@ namespace IxleBex
                     }
                     else
                     {
-                        var valueNum = (uint) Math.Round(convertedValue);
+                        var valueNum = (ulong) Math.Round(convertedValue);
                         retValue = valueNum.ToString("X");
                     }
                 }
@@ -830,7 +830,7 @@ namespace IxleBex
                 // Parse string of value to double for later processing
                 double value;
 
-                value = double.Parse(sValue);
+                value = double.Parse(sValue, CultureInfo.InvariantCulture);
 
                 // Convert value
                 var converter = ConverterList?.Where(c => c.IsEnabled)
@@ -892,7 +892,7 @@ namespace IxleBex
 
                 if (UiDataType == "FLOAT" || UiDataType == "DOUBLE")
                 {
-                    value = double.Parse(sValue);
+                    value = double.Parse(sValue, CultureInfo.InvariantCulture);
                 }
                 else if (UiDataType == "HEX")
                 {
@@ -903,7 +903,7 @@ namespace IxleBex
                     // Only a lowercase "0x" prefix switches plain numeric input to hex.
                     value = sValue.StartsWith("0x")
                                 ? Convert.ToUInt64(sValue, 16)
-                                : double.Parse(sValue);
+                                : double.Parse(sValue, CultureInfo.InvariantCulture);
                 }
 
                 // Convert value
@@ -952,19 +952,19 @@ namespace IxleBex
                 {
                     case "UINT8":
                     case "INT8":
-                        retValue = new[] {(byte) value};
+                        retValue = new[] {(byte) (long) value};
                         break;
                     case "UINT16":
                     case "INT16":
-                        retValue = BitConverter.GetBytes((ushort) value);
+                        retValue = BitConverter.GetBytes((ushort) (long) value);
                         break;
                     case "UINT32":
                     case "INT32":
-                        retValue = BitConverter.GetBytes((uint) value);
+                        retValue = BitConverter.GetBytes((uint) (long) value);
                         break;
                     case "UINT64":
                     case "INT64":
-                        retValue = BitConverter.GetBytes((ulong) value);
+                        retValue = BitConverter.GetBytes(value < 0 ? (ulong) (long) value : (ulong) value);
                         break;
                     default:
                         throw new GenericExc("Invalid raw data type");

@@ -143,10 +143,12 @@ namespace IxleBex
                     _readParamCommand = new RelayCommand<Parameter>((param) =>
                     {
                         // Unlike the other commands this runs synchronously on the caller's thread
-                        // and doesn't pause the commander.
-                        SelectedDev.Commander.ReadParam(param.Puc, out byte[] value);
-                        param.RawValue = value;
-                        param.Dirty = false;
+                        // and doesn't pause the commander. A failed read keeps the value and its edit.
+                        if (SelectedDev.Commander.ReadParam(param.Puc, out byte[] value) == CmdResult.Ok)
+                        {
+                            param.RawValue = value;
+                            param.Dirty = false;
+                        }
                         Application.Current.Dispatcher.Invoke(new Action(CommandManager.InvalidateRequerySuggested));
                     }, (param) => (SelectedDev != null) && SelectedDev.Commander.DevConnected && param.CanRead);
                 }
@@ -176,19 +178,20 @@ namespace IxleBex
                             paramsToRead.ForEach(param =>
                             {
                                 // Progress is raised before each read, so with 4 parameters it
-                                // goes 25, 50, 75, 100, reaching 100 as the last read starts. An
-                                // empty list never enters the lambda, so numParams of zero is
-                                // never divided by.
-                                WorkingProgress = (++numReads) * 100 / numParams;
+                                // goes 0, 25, 50, 75, and reaches 100 only after the last read, so
+                                // the change handlers ignore every value read here. An empty list
+                                // never enters the lambda, so numParams of zero is never divided by.
+                                WorkingProgress = (numReads++) * 100 / numParams;
                                 SelectedDev.Commander.ReadParam(param.Puc, out byte[] value);
                                 param.RawValue = value;
                                 param.Dirty = false;
                             });
 
                             _paramRefreshNeeded = false;
+                            WorkingProgress = 100;
                             Application.Current.Dispatcher.Invoke(new Action(CommandManager.InvalidateRequerySuggested));
                         });
-                    }, () => (SelectedDev != null) && SelectedDev.Commander.DevConnected);
+                    }, () => (SelectedDev != null) && SelectedDev.Commander.DevConnected && Parameters != null);
                 }
                 return _refreshAllCommand;
             }
@@ -218,7 +221,7 @@ namespace IxleBex
                                 // Same progress steps as refresh-all. A failed write leaves its
                                 // parameter dirty, and nothing is saved unless at least one
                                 // parameter was dirty.
-                                WorkingProgress = (++numWrites) * 100 / numParams;
+                                WorkingProgress = (numWrites++) * 100 / numParams;
                                 if (SelectedDev.Commander.WriteParam(param.Puc, param.RawValue) == CmdResult.Ok)
                                 {
                                     SelectedDev.Commander.ReadParam(param.Puc, out byte[] value);
@@ -419,10 +422,10 @@ namespace IxleBex
             {
                 // The view is rebuilt after every change to Parameters, because the default view
                 // belongs to the list instance and grouping by Feature has to be set on the new
-                // one.
+                // one. Without a parameter list there is no view.
                 ICollectionView view = CollectionViewSource.GetDefaultView(Parameters);
-                view.GroupDescriptions.Clear();
-                view.GroupDescriptions.Add(new PropertyGroupDescription("Feature"));
+                view?.GroupDescriptions.Clear();
+                view?.GroupDescriptions.Add(new PropertyGroupDescription("Feature"));
             }));
 
             // The device id check makes a different device with the same project and variant still
@@ -465,17 +468,20 @@ namespace IxleBex
             Parameter uartConfigParam = Parameters.FirstOrDefault(p => p.Puc == 0x110) ?? empty;
             Parameter pollingAddressParam = Parameters.FirstOrDefault(p => p.Puc == 0x113) ?? empty;
 
-            baudRateParam.CanWrite = true;
-            configParam.CanWrite = true;
-            baudRate2ndParam.CanWrite = true;
-            canFormatParam.CanWrite = true;
-            maxDataSizeParam.CanWrite = true;
-            uartConfigParam.CanWrite = true;
-            pollingAddressParam.CanWrite = true;
+            // The current user's write right, as FilterParamsByUser gave it.
+            bool UserCanWrite(Parameter p) => ((_currentUser == User.Admin) ? p.AdminAccess : p.OperatorAccess).HasFlag(ParamAccess.Write);
 
-            // Each interface mode starts from all-writable and then locks only what it needs, so a
-            // lock left by an earlier mode never lingers. Modes 4, 5, 8 and 9 set only some fields
-            // and leave the rest at their current values.
+            baudRateParam.CanWrite = UserCanWrite(baudRateParam);
+            configParam.CanWrite = UserCanWrite(configParam);
+            baudRate2ndParam.CanWrite = UserCanWrite(baudRate2ndParam);
+            canFormatParam.CanWrite = UserCanWrite(canFormatParam);
+            maxDataSizeParam.CanWrite = UserCanWrite(maxDataSizeParam);
+            uartConfigParam.CanWrite = UserCanWrite(uartConfigParam);
+            pollingAddressParam.CanWrite = UserCanWrite(pollingAddressParam);
+
+            // Each interface mode starts from the user's write rights and then locks only what it
+            // needs, so a lock left by an earlier mode never lingers. Modes 4, 5, 8 and 9 set only
+            // some fields and leave the rest at their current values.
             switch (param.EnumIndex)
             {
                 case 0:     // PEAK CAN-J1939

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using IxleBex;
 using Xunit;
@@ -44,6 +45,7 @@ namespace IxleBex.Tests
         [Fact]
         public void UnknownIdsAndABrokenFileGiveNull()
         {
+            // A file that is not XML at all is left out; the index holds the others.
             Assert.Null(DeviceParams.Load(42, 42));
             Assert.Null(DeviceParams.Load(99, 2));
         }
@@ -75,6 +77,30 @@ namespace IxleBex.Tests
             Assert.Equal("kHz", rate.Unit);
             rate.ParsedValue = "30";
             Assert.Equal("30", rate.ParsedValue);
+        }
+
+        [Fact]
+        public void FractionsAreReadWithADotUnderAnyCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var list = DeviceParams.Load(99, 1).ParamList;
+                var gain = list.Single(p => p.Id == "GAIN");
+                var trim = list.Single(p => p.Id == "TRIM");
+                Assert.Equal(2.5, gain.Scale);
+                gain.ParsedValue = "1.2";
+                Assert.Equal(new byte[] { 3, 0 }, gain.RawValue);
+
+                trim.ParsedValue = "0.25";                      // inside -0.5 .. 0.5, kept
+                Assert.Equal(BitConverter.GetBytes(0.25f), trim.RawValue);
+                Assert.Equal("0.25", trim.ParsedValue);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

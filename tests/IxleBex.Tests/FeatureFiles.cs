@@ -5,8 +5,8 @@ namespace IxleBex.Tests
     /// <summary>
     /// DeviceParams indexes the relative folder "Services\Parameter\Feature description files"
     /// once; on Linux that is one folder whose name holds the backslashes. Ensure lays the shipped
-    /// files there, with a file of the tests' own (project 99, variant 1) and a broken one
-    /// (project 99, variant 2), before DeviceParams is first touched.
+    /// files there, with a file of the tests' own (project 99, variant 1), a broken one
+    /// (project 99, variant 2) and one that is not XML at all, before DeviceParams is first touched.
     /// </summary>
     static class FeatureFiles
     {
@@ -25,6 +25,7 @@ namespace IxleBex.Tests
                 File.WriteAllText(Path.Combine(Folder, "test.xml"), TestFile);
                 File.WriteAllText(Path.Combine(Folder, "broken.xml"),
                     "<FeatureDescription FwProjectId=\"99\" FwVariantId=\"2\"><ConditionList /><ParamList><Param ID=\"NO_PUC\" DataType=\"UINT8\"><Text>x</Text></Param></ParamList><FeatureList /></FeatureDescription>");
+                File.WriteAllText(Path.Combine(Folder, "malformed.xml"), "<FeatureDescription FwProjectId=\"99\"");
                 _done = true;
             }
         }
@@ -53,6 +54,8 @@ namespace IxleBex.Tests
       <Text>Boost</Text>
       <AccessRight Operator=""Read"" Admin=""ReadWrite"" />
     </Param>
+    <Param ID=""GAIN"" PUC=""0x0203"" DataType=""UINT16"" UIDataType=""FLOAT"" Scale=""2.5""><Text>Gain</Text></Param>
+    <Param ID=""TRIM"" PUC=""0x0204"" DataType=""FLOAT""><Text>Trim</Text><Range Min=""-0.5"" Max=""0.5"" /></Param>
   </ParamList>
   <FeatureList>
     <Feature><Text>Output</Text><CommonSetting Param=""RATE"" /></Feature>

@@ -14,6 +14,8 @@ namespace IxleBex.Tests
         [InlineData("UINT16", "1234", new byte[] { 0xD2, 0x04 })]
         [InlineData("INT16", "-2", new byte[] { 0xFE, 0xFF })]
         [InlineData("UINT32", "0x7E5", new byte[] { 0xE5, 0x07, 0, 0 })]
+        [InlineData("INT32", "-1", new byte[] { 0xFF, 0xFF, 0xFF, 0xFF })]
+        [InlineData("INT64", "-2", new byte[] { 0xFE, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF })]
         public void IntegerTypesConvertLittleEndian(string type, string text, byte[] raw)
         {
             var p = Param(type);
@@ -31,6 +33,7 @@ namespace IxleBex.Tests
             var hex = Param("UINT32", "HEX");
             Assert.Equal(new byte[] { 0xF1, 0x28, 0xDA, 0x18 }, hex.GetRawFromValueStr("18DA28F1"));
             Assert.Equal("18DA28F1", hex.GetValueStrFromRaw(new byte[] { 0xF1, 0x28, 0xDA, 0x18 }));
+            Assert.Equal("123456789A", Param("UINT64", "HEX").GetValueStrFromRaw(new byte[] { 0x9A, 0x78, 0x56, 0x34, 0x12, 0, 0, 0 }));
         }
 
         [Fact]

@@ -333,9 +333,11 @@ namespace IxleBex
                         () =>
                         {
                             // CanExecute does not check IsIdle, so this guard is what ignores a
-                            // second start while an update is running.
+                            // second start while an update is running. The screen is busy from
+                            // here on, so a start before the worker runs is ignored too.
                             if (IsIdle())
                             {
+                                FirmwareUpdateProgress = 1;
                                 Logger.Info(@"User starts firmware update");
                                 Task.Run(() =>
                                 {
@@ -543,7 +545,7 @@ namespace IxleBex
             FirmwareUpdateProgress = 100;
             LocalMainPath = string.Empty;
             CompatibleDevTypes = GetCompatibleDeviceList(SelectedDev);
-            ExplicitDevType = SelectedDev.DevType;
+            ExplicitDevType = SelectedDev?.DevType ?? ZalronixDevType.Unknown;
 
             // wait a little while to ensure the device param connection has been terminated
             Thread.Sleep(100);
@@ -599,7 +601,7 @@ namespace IxleBex
             Logger.Debug(@"Stop " + Name + " screen");
 
             // Revert the explicit type value
-            SelectedDev.CompatibleDevType = SelectedDev.DevType;
+            if (SelectedDev != null) SelectedDev.CompatibleDevType = SelectedDev.DevType;
 
             if (SelectedDev != null)
                 SelectedDev?.Commander.Close();
@@ -626,7 +628,9 @@ namespace IxleBex
                     Detail = exc.Message
                 });
 
-                // no need to restore device params because no change to device has been made
+                // no need to restore device params because no change to device has been made; the
+                // screen is idle again
+                FirmwareUpdateProgress = 100;
                 return;
             }
 
@@ -1038,14 +1042,14 @@ Name of a valid firmware must be prefixed with """ + device.FwNamePrefix + @""".
 
         /// <summary>
         /// Lists every type from ZALRONIX500v2CAN_R1 up to but excluding Unknown, and only when
-        /// the device type is Unknown; a known type gets an empty list. Relies on the enum values
-        /// in that range being contiguous.
+        /// the device type is Unknown; a known type, or no device, gets an empty list. Relies on the
+        /// enum values in that range being contiguous.
         /// </summary>
         private List<ZalronixDevType> GetCompatibleDeviceList(ZalronixDev device)
         {
             List<ZalronixDevType> devTypes = new List<ZalronixDevType>();
 
-            if (device.DevType == ZalronixDevType.Unknown)
+            if (device?.DevType == ZalronixDevType.Unknown)
                 for (ZalronixDevType devType = ZalronixDevType.ZALRONIX500v2CAN_R1; devType < ZalronixDevType.Unknown; devType++)
                     devTypes.Add(devType);
 
@@ -1077,8 +1081,10 @@ Name of a valid firmware must be prefixed with """ + device.FwNamePrefix + @""".
         /// <summary>
         /// Called in the background from the constructor, Start and the check command. Exceptions
         /// propagate to those callers, which log them and carry on with whatever is cached. A file
-        /// is downloaded only when its exact name is missing from the cache.
+        /// is downloaded only when its exact name is missing from the cache. One call runs at a
+        /// time, so two callers never delete and download the same cache files together.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void CheckAndDownloadCloudFirmware()
         {
             // get list of firmware files
@@ -1145,6 +1151,8 @@ Name of a valid firmware must be prefixed with """ + device.FwNamePrefix + @""".
         private void RefreshVersionInfo()
         {
             Version version = null;
+            // No firmware found, or a failure below, suggests no update.
+            ShouldUpdateMain = false;
 
             try
             {

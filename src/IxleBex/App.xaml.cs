@@ -15,7 +15,7 @@ namespace IxleBex
 {
     public partial class App{
         //only one instance
-        static Mutex _mutexOneAppInstance = new Mutex(true, "IxleBex_by_Dev_2024");
+        static Mutex _mutexOneAppInstance = new Mutex(false, "IxleBex_by_Dev_2024");
         /// <summary>
         /// Set once a crash has been handled or shutdown has begun, so later unhandled exceptions
         /// skip ExceptionHandler and cannot trigger another restart.
@@ -57,8 +57,8 @@ namespace IxleBex
 
             //check if any other running instance existed
             try{
-                // When no other instance exists, this process already owns the mutex and the wait
-                // returns at once; otherwise it fails after one second.
+                // When no other instance holds the mutex, the wait takes it at once; otherwise it
+                // fails after one second.
                 if (!_mutexOneAppInstance.WaitOne(TimeSpan.FromSeconds(1), true)){
                     Logger.Warn("Another instance of this application is already running", true);
                     MessageBox.Show("Another instance of this application is already running", "ZALRONIX Device Manager", MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -138,7 +138,8 @@ namespace IxleBex
 
             //restart
             if (ViewModelLocator.Instance.MainWindowVm.SoftwareRestarting){
-                // This process still holds the single-instance mutex until it ends.
+                // The single-instance mutex is released first, so the new process can take it.
+                _mutexOneAppInstance.ReleaseMutex();
                 Process.Start(ResourceAssembly.Location);
             }
         }
@@ -155,7 +156,16 @@ namespace IxleBex
             ViewModelLocator.Instance.MainWindowVm.SoftwareRestarting = true;
             AppSetting.Instance.ExceptionUnhandled = true;
             // Exit code 1 marks the crash; Shutdown raises Exit, which runs Application_Exit.
-            Shutdown(1);
+            // Shutdown must run on the UI thread. The AppDomain event may come on a worker thread,
+            // and the process ends when it returns, so that thread waits until the UI thread has
+            // run Exit (the dispatcher then drops the idle call).
+            if (Dispatcher.CheckAccess())
+                Shutdown(1);
+            else
+            {
+                Dispatcher.Invoke(() => Shutdown(1));
+                Dispatcher.Invoke(() => { }, DispatcherPriority.ApplicationIdle);
+            }
         }
     }
 

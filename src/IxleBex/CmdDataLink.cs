@@ -13,7 +13,7 @@ namespace IxleBex
     {
         // data frame
         //    +--------------+--------+--------+----------+-------------+
-        //    | SYNC(4 byte) | RSV(1) | LEN(1) | CRC (2)  |  Payload    |     len<=256
+        //    | SYNC(4 byte) | RSV(1) | LEN(1) | CRC (2)  |  Payload    |     len<256
         //    +--------------+--------+--------+----------+-------------+
         private const int _MAX_FRAME_LEN = 256;     // single packet size
         private const byte _SOF_BYTE_0 = 0xAA;      // start-of-frame byte #0
@@ -143,7 +143,7 @@ namespace IxleBex
         /// <param name="payload">Data to transmit</param>
         public void SendData(byte[] payload)
         {
-            if (!_comPort.IsOpen || payload == null || (payload.Length + 8 > _MAX_FRAME_LEN))
+            if (!_comPort.IsOpen || payload == null || (payload.Length + 8 >= _MAX_FRAME_LEN))
                 return;
 
             // Delay if Tx rapidly
@@ -153,7 +153,7 @@ namespace IxleBex
             }
             _comTxStopwatch.Restart();
 
-            byte[] frame = new byte[_MAX_FRAME_LEN];
+            byte[] frame = new byte[_MAX_FRAME_LEN * 2];   // room for the stuffing bytes
             int framePos = 0;
 
             // add sync
@@ -187,7 +187,7 @@ namespace IxleBex
                     }
                     frame[i + 4] = _STUFF_BYTE;
                     framePos += 1;
-                    i = i + 5;
+                    i = i + 4;      // the loop moves on to the byte after the stuffing byte
                 }
             }
 

@@ -119,7 +119,7 @@ namespace IxleBex
                             {
                                 Logger.Info($"Switching device {zalronixDev.DeviceId} from Bootloader mode to Application mode", true);
 
-                                var p = new System.Diagnostics.Process()
+                                using var p = new System.Diagnostics.Process()
                                 {
                                     StartInfo = new System.Diagnostics.ProcessStartInfo()
                                     {
@@ -175,7 +175,21 @@ namespace IxleBex
                             }
 
                             WorkingProgress = 100;
-                        });
+                        }).ContinueWith(task =>
+                        {
+                            // A device call or the utility failing is reported, and the port and
+                            // the commands are freed as after any other error.
+                            var zalronixDev = ftDev as ZalronixDev;
+                            Logger.Error(task.Exception.InnerException, $"Failed to switch the mode of the device {zalronixDev?.DeviceId}", true);
+                            Messenger.Default.Send(new Utils.Message()
+                            {
+                                MsgType = Utils.Message.Type.Error,
+                                Brief = "Error switching mode",
+                                Detail = task.Exception.InnerException.Message
+                            });
+                            zalronixDev?.Commander.Close();
+                            WorkingProgress = 100;
+                        }, TaskContinuationOptions.OnlyOnFaulted);
 
                     },
                     delegate (IZalteroDev ftDev)
@@ -218,9 +232,10 @@ namespace IxleBex
                         {
                             WorkingProgress = 0;
 
-                            // Copied to a list before the slow checks. The returned state is not
-                            // kept here, and each port is opened only for the check.
-                            DevList.Where(dev => dev is ZalronixDev).Cast<ZalronixDev>().ToList().ForEach(delegate (ZalronixDev zalronixDev)
+                            // Copied to a list on the UI thread, where the list changes, before the
+                            // slow checks. The returned state is not kept here, and each port is
+                            // opened only for the check.
+                            DispatcherHelper.UIDispatcher.Invoke(() => DevList.Where(dev => dev is ZalronixDev).Cast<ZalronixDev>().ToList()).ForEach(delegate (ZalronixDev zalronixDev)
                             {
                                 zalronixDev.Commander.Open();
                                 zalronixDev.Commander.CheckDeviceState(3000);

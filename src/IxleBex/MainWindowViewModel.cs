@@ -461,9 +461,10 @@ namespace IxleBex
         /// </summary>
         private void ChangeViewModel(IPageViewModel viewModel)
         {
-            // device list is empty, send scanning info page
+            // device list is empty, stop the open page and send scanning info page
             if (DevList.Count == 0)
             {
+                CurrentPageViewModel?.Stop();
                 CurrentPageViewModel = ViewModelLocator.Instance.ScanningVm;
                 return;
             }
@@ -588,6 +589,9 @@ namespace IxleBex
             else if (dev is ZalronixDev && e.PropertyName == nameof(ZalronixDev.DevState) && dev == SelectedDev)
             {
                 PageViewModels = GetPageViewModelList(UserManager.Instance.CurrentUser, dev);
+                // A page that the new state no longer offers gives way, on the UI thread.
+                if (!PageViewModels.Contains(CurrentPageViewModel))
+                    DispatcherHelper.CheckBeginInvokeOnUI(() => ChangeViewModel(null));
             }
         }
 

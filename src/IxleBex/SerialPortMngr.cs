@@ -35,8 +35,9 @@ namespace IxleBex
                     {
                         Thread.Sleep(100);
                     }
-                    EventPortChanged?.Invoke();
+                    // Cleared first, so a change that comes while the handler runs starts a new wait.
                     _eventHandling = false;
+                    EventPortChanged?.Invoke();
                 });
             }
         }

@@ -297,7 +297,7 @@ namespace IxleBex
         public void ExitBootloader()
         {
             // Asks the external utility to restart the firmware. Any non-zero exit code throws.
-            var p = new Process()
+            using var p = new Process()
             {
                 StartInfo = new ProcessStartInfo()
                 {
@@ -332,7 +332,7 @@ namespace IxleBex
 
             uint chipId = 0;
 
-            var p = new Process();
+            using var p = new Process();
             p.StartInfo.FileName = "Resources/fw-bmsp.exe";
 
             // DevState is tested again after EnterBootloader, which does not change it itself. A
@@ -369,6 +369,9 @@ namespace IxleBex
 
             if (p.ExitCode != 0)
             {
+                // The port and the commander are given back as on success.
+                if (isOpen) Commander.Open();
+                Commander.Resume(false);
                 throw new GenericExc($"Unable to read chip ID");
             }
             else

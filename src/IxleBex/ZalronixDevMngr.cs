@@ -20,7 +20,7 @@ namespace IxleBex
         public event EventDevConnectedHandler EventDevConnected;
         private void OnDevConnected(System.Collections.Generic.List<ZalronixDev> connectedDevList) { EventDevConnected?.Invoke(connectedDevList); }
 
-        private readonly CancellationTokenSource _cancelTokenSource = new CancellationTokenSource();
+        private CancellationTokenSource _cancelTokenSource = new CancellationTokenSource();
         private readonly EventWaitHandle _scanRequestSignal = new EventWaitHandle(false, EventResetMode.AutoReset);
 
         private bool _started;
@@ -40,6 +40,8 @@ namespace IxleBex
             if (!_started)
             {
                 _started = true;
+                // A Stop cancelled the last token, so each start takes a new one.
+                if (_cancelTokenSource.IsCancellationRequested) _cancelTokenSource = new CancellationTokenSource();
                 Task.Run(() => { RunService(_cancelTokenSource.Token); });
             }
         }

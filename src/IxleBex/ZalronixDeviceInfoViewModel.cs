@@ -228,11 +228,11 @@ namespace IxleBex
 
             string specialMode = null;
 
-            if (SelectedDev.DevState == DevState.Bootloader)
+            if (SelectedDev?.DevState == DevState.Bootloader)
             {
                 specialMode = "Bootloader";
             }
-            else if (SelectedDev.DevState == DevState.LegacyFw)
+            else if (SelectedDev?.DevState == DevState.LegacyFw)
             {
                 specialMode = "This device is running a legacy firmware which is not supported by this software";
 
@@ -264,7 +264,7 @@ namespace IxleBex
             // Runs once per device object. The flag is set even when notifications are off, so
             // turning them on later won't recheck this device. It runs on a worker thread because
             // CheckFirmwareUpdate blocks.
-            if (!SelectedDev.IsFirstCheckDone)
+            if (SelectedDev != null && !SelectedDev.IsFirstCheckDone)
             {
                 Task.Run(() =>
                 {

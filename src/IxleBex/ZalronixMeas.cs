@@ -21,7 +21,7 @@ namespace IxleBex
         
         /// <summary>
         /// Null without an error code. Otherwise it gives the first attribute's description, or the
-        /// member name when the member has no attributes.
+        /// member name (the number, for a code with no member) when there are no attributes.
         /// </summary>
         public string ErrorDesc
         {
@@ -33,9 +33,9 @@ namespace IxleBex
                 // A boxed nullable with a value is the enum itself, so this gets the enum type.
                 System.Reflection.FieldInfo fi = ErrorCode.GetType().GetField(ErrorCode.ToString());
 
-                var attributes = fi.GetCustomAttributes(false);
+                var attributes = fi?.GetCustomAttributes(false);
 
-                return (attributes.Length > 0) ? (attributes[0] as DescriptionAttribute).Description : ErrorCode.ToString();
+                return (attributes?.Length > 0) ? (attributes[0] as DescriptionAttribute).Description : ErrorCode.ToString();
             }
         }
     }

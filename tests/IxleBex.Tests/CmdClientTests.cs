@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using IxleBex;
 using ZalronixDevice;
@@ -54,6 +55,8 @@ namespace IxleBex.Tests
             c.Device.ErrorCode = 0x77;      // no such code
             Assert.Equal(CmdResult.Ok, c.Client.GetRuntimeMeasurements(out meas));
             Assert.Equal(ZalronixErrorCode.UnknownErrorCode, meas.ErrorCode);
+            // A code that no member names is shown by its number.
+            Assert.Equal("119", new ZalronixMeas { ErrorCode = (ZalronixErrorCode)0x77 }.ErrorDesc);
         }
 
         [Fact]
@@ -89,6 +92,11 @@ namespace IxleBex.Tests
             Assert.Equal(sync, c.Device.Setting(0x0100));
             Assert.Equal(CmdResult.Ok, c.Client.ReadParam((int)PUC.PARAM_CAN_ID, out byte[] raw));
             Assert.Equal(sync, raw);
+
+            // 46 sync sequences: stuffed, the frame outgrows 256 bytes and still arrives whole (the
+            // stand-in answers, refusing 230 bytes for a 4-byte setting).
+            var many = Enumerable.Range(0, 230).Select(i => i % 5 < 4 ? sync[i % 5] : (byte)0).ToArray();
+            Assert.Equal(CmdResult.ErrorInvalidRequest, c.Client.WriteParam((int)PUC.PARAM_CAN_ID, many));
         }
 
         [Fact]

@@ -912,7 +912,7 @@ namespace IxleBex
         /// <returns>The command execution result; <see cref="CmdResult.Ok"/> if successful</returns>
         public CmdResult ResetDev()
         {
-            var cmdResult = SendRequest(Command.DevResetWriteReq, null, _defaultTimeout, out var msgInfo);
+            var cmdResult = SendRequest(Command.DevResetWriteReq, null, _defaultTimeout, out _);
             if (cmdResult != CmdResult.Ok)
             {
                 Logger.Error($"Failed to reset device"); //$error
@@ -981,7 +981,7 @@ namespace IxleBex
         /// <returns>The command execution result; <see cref="CmdResult.Ok"/> if successful</returns>
         public CmdResult EnterBootloader()
         {
-            var cmdResult = SendRequest(Command.EnterBootloaderWriteReq, null, _defaultTimeout, out var msgInfo);
+            var cmdResult = SendRequest(Command.EnterBootloaderWriteReq, null, _defaultTimeout, out _);
             if (cmdResult != CmdResult.Ok)
             {
                 Logger.Error($"Failed to request the device to enter Bootloader mode"); //$error
@@ -1281,7 +1281,7 @@ namespace IxleBex
                 Array.Copy(value, 0, cmdData, 4, value.Length);
 
                 // Send the command
-                cmdResult = SendRequest(Command.ParamValueWriteReq, cmdData, _defaultTimeout, out var msgInfo);
+                cmdResult = SendRequest(Command.ParamValueWriteReq, cmdData, _defaultTimeout, out _);
             }
 
             if (cmdResult != CmdResult.Ok)
@@ -1315,19 +1315,19 @@ namespace IxleBex
                 if (value.GetType() == typeof(Byte) || value.GetType() == typeof(SByte))
                 {
                     cmdData = new byte[5]; // len = 5. First byte contains the value
-                    Endianess.PutUInt16(cmdData, 2, (ushort)1);
+                    Endianess.PutUInt16(cmdData, 2, 1);
                     cmdData[4] = value is sbyte sbyteValue ? (byte)sbyteValue : (byte)value;
                 }
                 else if (value.GetType() == typeof(UInt16) || value.GetType() == typeof(Int16))
                 {
                     cmdData = new byte[6]; // len = 6. First two bytes contain the value, LowByte first.
-                    Endianess.PutUInt16(cmdData, 2, (ushort)2);
+                    Endianess.PutUInt16(cmdData, 2, 2);
                     Endianess.PutUInt16(cmdData, 4, value is short shortValue ? (ushort)shortValue : (ushort)value);
                 }
                 else if (value.GetType() == typeof(UInt32) || value.GetType() == typeof(Int32) || value.GetType() == typeof(Single))
                 {
                     cmdData = new byte[8]; // len = 8. First four bytes contain the value, LowByte first.
-                    Endianess.PutUInt16(cmdData, 2, (ushort)4);
+                    Endianess.PutUInt16(cmdData, 2, 4);
                     UInt32 rawWord = value is int intValue ? (UInt32)intValue
                         : value is float floatValue ? BitConverter.ToUInt32(BitConverter.GetBytes(floatValue), 0)
                         : (UInt32)value;
@@ -1356,7 +1356,7 @@ namespace IxleBex
                 Endianess.PutUInt16(cmdData, 0, (ushort)puc); //|   id   |
 
                 // Send the command
-                cmdResult = SendRequest(Command.ParamValueWriteReq, cmdData, _defaultTimeout, out var msgInfo);
+                cmdResult = SendRequest(Command.ParamValueWriteReq, cmdData, _defaultTimeout, out _);
             }
 
             if (cmdResult != CmdResult.Ok)
@@ -1378,7 +1378,7 @@ namespace IxleBex
         /// <returns>The command execution result; <see cref="CmdResult.Ok"/> if successful</returns>
         public CmdResult ReloadParams()
         {
-            var cmdResult = SendRequest(Command.ParamReloadWriteReq, null, _defaultTimeout, out var msgInfo);
+            var cmdResult = SendRequest(Command.ParamReloadWriteReq, null, _defaultTimeout, out _);
             if (cmdResult != CmdResult.Ok)
             {
                 Logger.Error($"Failed to reload parameters"); //$error
@@ -1392,7 +1392,7 @@ namespace IxleBex
         /// <returns>The command execution result; <see cref="CmdResult.Ok"/> if successful</returns>
         public CmdResult SaveParams()
         {
-            var cmdResult = SendRequest(Command.ParamSaveWriteReq, null, _connTimeout, out var msgInfo);
+            var cmdResult = SendRequest(Command.ParamSaveWriteReq, null, _connTimeout, out _);
             if (cmdResult != CmdResult.Ok)
             {
                 Logger.Error($"Failed to save and apply parameters"); //$error
@@ -1412,11 +1412,8 @@ namespace IxleBex
             // Request runtime diagnostics
             List<Byte> reqData = new List<byte> { 1, 2 }; // Request ZALRONIX and Error Code
 
-            var rawReqData = new byte[reqData.Count];
-            Array.Copy(reqData.ToArray(), 0, rawReqData, 0, reqData.Count);
-
             // Query the measurements by sending command
-            var cmdResult = SendRequest(Command.MeasReadReq, rawReqData, 1000, out var msgInfo);
+            var cmdResult = SendRequest(Command.MeasReadReq, reqData.ToArray(), 1000, out var msgInfo);
 
             // Parse parameter value data
             if (cmdResult == CmdResult.Ok && msgInfo.Data != null)

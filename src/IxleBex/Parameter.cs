@@ -156,7 +156,7 @@ namespace IxleBex
                         // matching the enum values. For example, with Scale 10, raw 30 matches
                         // enum value 3, and so does raw 35. An unmatched value gives a null item,
                         // and IndexOf(null) is -1 unless the list holds a null.
-                        var selectedEnum = EnumList.Where(enumItem => enumItem.Value == (long) (uint) (valueNum / Scale))
+                        var selectedEnum = EnumList.Where(enumItem => enumItem.Value == (uint) (valueNum / Scale))
                                                    .FirstOrDefault();
                         return EnumList.IndexOf(selectedEnum);
                     }
@@ -662,7 +662,7 @@ namespace IxleBex
                 {
                     // A value with no matching enum entry throws on .Text, and the displayed value
                     // becomes empty.
-                    retValue = EnumList.Where(enumItem => enumItem.Value == (long) (uint) Math.Round(convertedValue))
+                    retValue = EnumList.Where(enumItem => enumItem.Value == (uint) Math.Round(convertedValue))
                                        .FirstOrDefault().Text;
                 }
                 else

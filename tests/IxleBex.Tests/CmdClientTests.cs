@@ -66,14 +66,14 @@ namespace IxleBex.Tests
             Assert.Equal(CmdResult.Ok, c.Client.ReadParam((int)PUC.PARAM_INTERFACE_TYPE, out byte interfaceType));
             Assert.Equal(0, interfaceType);
 
-            Assert.Equal(CmdResult.Ok, c.Client.WriteParam((int)PUC.PARAM_INTERFACE_TYPE, (object)(byte)5));
+            Assert.Equal(CmdResult.Ok, c.Client.WriteParam((int)PUC.PARAM_INTERFACE_TYPE, (byte)5));
             Assert.Equal(CmdResult.Ok, c.Client.ReadParam((int)PUC.PARAM_INTERFACE_TYPE, out byte[] raw));
             Assert.Equal(new byte[] { 5 }, raw);
             Assert.Equal(CmdResult.Ok, c.Client.ReloadParams());
             Assert.Equal(CmdResult.Ok, c.Client.ReadParam((int)PUC.PARAM_INTERFACE_TYPE, out interfaceType));
             Assert.Equal(0, interfaceType);
 
-            Assert.Equal(CmdResult.Ok, c.Client.WriteParam((int)PUC.PARAM_CAN_ID, (object)0x18DA28F1u));
+            Assert.Equal(CmdResult.Ok, c.Client.WriteParam((int)PUC.PARAM_CAN_ID, 0x18DA28F1u));
             Assert.Equal(CmdResult.Ok, c.Client.SaveParams());
             Assert.Equal(CmdResult.Ok, c.Client.ReloadParams());
             Assert.Equal(CmdResult.Ok, c.Client.ReadParam((int)PUC.PARAM_CAN_ID, out uint canId));
@@ -159,8 +159,8 @@ namespace IxleBex.Tests
         {
             using var c = new DeviceConnection().Connected();
             Assert.Equal(CmdResult.ErrorInvalidRequest, c.Client.ReadParam(0x0999, out byte[] _));
-            Assert.Equal(CmdResult.ErrorInvalidAccess, c.Client.WriteParam((int)PUC.PARAM_INFO_APP_VARIANT_ID, (object)(ushort)2));
-            Assert.Equal(CmdResult.ErrorInvalidRequest, c.Client.WriteParam((int)PUC.PARAM_INTERFACE_TYPE, (object)(ushort)2));
+            Assert.Equal(CmdResult.ErrorInvalidAccess, c.Client.WriteParam((int)PUC.PARAM_INFO_APP_VARIANT_ID, (ushort)2));
+            Assert.Equal(CmdResult.ErrorInvalidRequest, c.Client.WriteParam((int)PUC.PARAM_INTERFACE_TYPE, (ushort)2));
             // A typed read of the wrong size is refused by the client itself.
             Assert.Equal(CmdResult.ErrorUnknown, c.Client.ReadParam((int)PUC.PARAM_INTERFACE_TYPE, out ushort _));
 

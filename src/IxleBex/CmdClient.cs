@@ -422,13 +422,13 @@ namespace IxleBex
                                             byte projectIDCode = r.ElementAt(bMatchHeaderF1 ? 4 : 6);
                                             ServerVariantId = projectIDCode switch
                                             {
-                                                0xCE => 1,
-                                                0xDD => 3,
-                                                0xDE => 3,
-                                                0xCD => 2,
+                                                0xCE => (int)ZALRONIX500VariantId.ZALRONIX500v2CAN_E16,
+                                                0xDD => (int)ZALRONIX500VariantId.ZALRONIX500v3CAN,
+                                                0xDE => (int)ZALRONIX500VariantId.ZALRONIX500v3CAN,
+                                                0xCD => (int)ZALRONIX500VariantId.ZALRONIX500v2CAN_E18,
                                                 _ => -1
                                             };
-                                            ServerProjectId = 1;
+                                            ServerProjectId = (int)DevProjectId.ZALRONIX500;
 
                                             // Server status message is not satisfied. Set nulls.
                                             ServerAppRev = null;

@@ -202,17 +202,17 @@ namespace IxleBex
                 HardwareVer = Commander.ServerHwRev;
                 CtrlId = Commander.ServerControllerId;
 
-                if (Commander.ServerProjectId == 1)
+                if (Commander.ServerProjectId == (int)DevProjectId.ZALRONIX500)
                 {
-                    if (Commander.ServerVariantId == 1)
+                    if (Commander.ServerVariantId == (int)ZALRONIX500VariantId.ZALRONIX500v2CAN_E16)
                     {
                         devType = ZalronixDevType.ZALRONIX500v2CAN_R1;
                     }
-                    else if (Commander.ServerVariantId == 2)
+                    else if (Commander.ServerVariantId == (int)ZALRONIX500VariantId.ZALRONIX500v2CAN_E18)
                     {
                         devType = ZalronixDevType.ZALRONIX500v2CAN_R2;
                     }
-                    else if (Commander.ServerVariantId == 3)
+                    else if (Commander.ServerVariantId == (int)ZALRONIX500VariantId.ZALRONIX500v3CAN)
                     {
                         devType = ZalronixDevType.ZALRONIX500v3CAN;
                     }
@@ -392,17 +392,17 @@ namespace IxleBex
                 {
                     DevType = ZalronixDevType.ZALRONIX500v3CAN;
                 }
-                else if(Commander.ServerProjectId == 1)
+                else if(Commander.ServerProjectId == (int)DevProjectId.ZALRONIX500)
                 {
-                    if(Commander.ServerVariantId == 1)  // R1
+                    if(Commander.ServerVariantId == (int)ZALRONIX500VariantId.ZALRONIX500v2CAN_E16)  // R1
                     {
                         DevType = ZalronixDevType.ZALRONIX500v2CAN_R1;
                     }
-                    else if(Commander.ServerVariantId == 2) // R2
+                    else if(Commander.ServerVariantId == (int)ZALRONIX500VariantId.ZALRONIX500v2CAN_E18) // R2
                     {
                         DevType = ZalronixDevType.ZALRONIX500v2CAN_R2;
                     }
-                    else if(Commander.ServerVariantId == 3) // v3
+                    else if(Commander.ServerVariantId == (int)ZALRONIX500VariantId.ZALRONIX500v3CAN) // v3
                     {
                         DevType = ZalronixDevType.ZALRONIX500v3CAN;
                     }

@@ -139,8 +139,8 @@ namespace IxleBex
             var description = Encoding.UTF8.GetString(bytes);
 
             Description = description;
-            // Any nonzero type byte maps to 1.
-            Type = (FwType)(fwType == 0 ? 0 : 1);
+            // Any nonzero type byte maps to Application.
+            Type = fwType == 0 ? FwType.Bootloader : FwType.Application;
             // Bytes 1, 2, 0, 5 give revision 1.2.0.5.
             Revision = new Version(major_revision, minor_revision, micro_revision, nano_revision);
             BuildTime = buildTime;

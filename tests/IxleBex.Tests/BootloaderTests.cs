@@ -6,7 +6,7 @@ using Xunit;
 namespace IxleBex.Tests
 {
     /// <summary>
-    /// ZalronixDev's bootloader jobs through the fw-bmsp stand-in, placed as Resources/fw-bmsp.exe
+    /// ZalronixDev's bootloader work through the fw-bmsp stand-in, placed as Resources/fw-bmsp.exe
     /// in the tests' working directory, on the device stand-in.
     /// </summary>
     public class BootloaderTests

@@ -11,7 +11,8 @@ using Xunit;
 namespace IxleBex.Tests
 {
     /// <summary>
-    /// The cloud jobs on the GitHub stand-in, with AppSetting pointing the program at it.
+    /// Firmware and software updates from the cloud, on the GitHub stand-in, with AppSetting
+    /// pointing the program at it.
     /// </summary>
     public class CloudTests : IDisposable
     {
